@@ -668,7 +668,7 @@ namespace plugins
 					}
 					else
 					{
-						sXml += "        <nmCidadeEstrangeira>" + SecurityElement.Escape(orig.ComplementoRps[0].NomeMunicipioTomador) + "</nmCidadeEstrangeira>\r\n";
+						sXml += "        <nmCidadeEstrangeira>" + SecurityElement.Escape(orig.ComplementoRps[i].NomeMunicipioTomador) + "</nmCidadeEstrangeira>\r\n";
 					}
 					string Pais = "Brasil";
 					if (orig.ComplementoRps[i].Complemento != null)
@@ -703,7 +703,7 @@ namespace plugins
 						iss = orig.ComplementoServicos[j].Servico.ItemListaServico;
 						if (Servico_Anterior.Equals("sim"))
 						{
-							iss = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico;
+							iss = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico;
 						}
 						if (!iss.Contains("."))
 						{
