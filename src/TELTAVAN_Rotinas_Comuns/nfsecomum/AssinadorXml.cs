@@ -21,7 +21,7 @@ namespace nfsecomum
             Log.WriteLine("Assinando XML...");
 
             SignedXml loSignedXml = new SignedXml(pXmlDoc);
-            loSignedXml.SigningKey = pCertificado.PrivateKey;
+            loSignedXml.SigningKey = pCertificado.GetRSAPrivateKey();
 
             Reference loReference = new Reference("");
             loReference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
