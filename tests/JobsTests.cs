@@ -79,6 +79,26 @@ namespace tests
         }
 
         [Fact]
+        public void EnviarLoteRps_com_dois_rps_e_ConsultarLoteRps()
+        {
+            BeltaroEnviarLoteRpsEnvio loEnvio = Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml");
+            BeltaroEnviarLoteRpsEnvio loSegundo = Le<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml");
+            loSegundo.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = "2";
+            loSegundo.ComplementoServicos[0].IdentificacaoRps.Numero = "2";
+            loEnvio.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps = 2;
+            loEnvio.EnviarLoteRpsEnvio.LoteRps.ListaRps = new[] { loEnvio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0], loSegundo.EnviarLoteRpsEnvio.LoteRps.ListaRps[0] };
+            loEnvio.ComplementoRps = new[] { loEnvio.ComplementoRps[0], loSegundo.ComplementoRps[0] };
+            loEnvio.ComplementoServicos = new[] { loEnvio.ComplementoServicos[0], loSegundo.ComplementoServicos[0] };
+            string lsResposta = "";
+            goPlugin.BeltaroEnviarLoteRps(loEnvio, gsUrl, goCertificado, ref lsResposta);
+            goPlugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>("ConsultarLoteRps.xml"), gsUrl, goCertificado, ref lsResposta);
+
+            XmlDocument loXml = new XmlDocument();
+            loXml.LoadXml(lsResposta);
+            Assert.Equal(2, loXml.GetElementsByTagName("CompNfse", "*").Count);
+        }
+
+        [Fact]
         public void EnviarLoteRpsSincrono_nao_implementado()
         {
             string lsResposta = "";

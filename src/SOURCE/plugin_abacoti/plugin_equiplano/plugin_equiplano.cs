@@ -369,7 +369,11 @@ namespace plugins
 			{
 				XmlNodeList listaErrosElemList = xmldoc.GetElementsByTagName("listaNfse", "*");
 				if (listaErrosElemList != null && listaErrosElemList.Count > 0 && listaErrosElemList[0].HasChildNodes)
-				{ return "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + ConverteNfse(listaErrosElemList[0]) + "</ListaNfse></ConsultarLoteRpsResposta>"; }
+				{
+					for (int i = 0; i < listaErrosElemList[0].ChildNodes.Count; i++)
+						sRetorno += ConverteNfse(listaErrosElemList[0], i);
+					return "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + sRetorno + "</ListaNfse></ConsultarLoteRpsResposta>";
+				}
 				else
 					return "erro";
 			}
@@ -521,14 +525,14 @@ namespace plugins
 			}
 		}
 
-		private string ConverteNfse(XmlNode nfse)
+		private string ConverteNfse(XmlNode nfse, int piIndice = 0)
 		{
 			String sNumero = "";
 			String sVerificacao = "";
 			String sNrRps = "";
 			String sDtEmissao = "";
 			String sSerieRps = "";
-			foreach (XmlNode no in nfse.ChildNodes[0]) {
+			foreach (XmlNode no in nfse.ChildNodes[piIndice]) {
                 if (no.LocalName.Equals("nrNfse")) {
                   sNumero = no.InnerText;
                   gsNumeroNota = sNumero;
@@ -559,6 +563,7 @@ namespace plugins
 			for (int i = 0; i < orig.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps; i++)
 			{
 				tcInfDeclaracaoPrestacaoServico rps = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
+				email = ""; telefone = "";
 				if (rps.Tomador != null)
 				{
 					if ((rps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName).ToString().Equals("Cnpj"))
@@ -613,14 +618,15 @@ namespace plugins
 					tpTributacao = "3"; // servicos isento de iss
 				}
 
-				sXml = "<?xml version=\"1.0\"?>\r\n" +
+				if (i == 0)
+					sXml = "<?xml version=\"1.0\"?>\r\n" +
 						"<es:enviarLoteRpsEnvio xmlns:es=\"http://www.equiplano.com.br/esnfs\"\r\n" +
 						"                       xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"\r\n" +
 						"                       xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"\r\n" +
 						"                       xmlns=\"http://www.equiplano.com.br/esnfs\">\r\n" +
 						"<lote xmlns=\"\">\r\n" +
 						"  <nrLote>" + orig.EnviarLoteRpsEnvio.LoteRps.NumeroLote + "</nrLote>\r\n" +
-						"  <qtRps>1</qtRps>\r\n" +
+						"  <qtRps>" + orig.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps + "</qtRps>\r\n" +
 						"  <nrVersaoXml>1</nrVersaoXml>\r\n" +
 						"  <prestador>\r\n" +
 						"    <nrCnpj>" + orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "</nrCnpj>\r\n" +
@@ -628,8 +634,8 @@ namespace plugins
 						"    <isOptanteSimplesNacional>" + rps.OptanteSimplesNacional + "</isOptanteSimplesNacional>\r\n" +
 						"    <idEntidade>" + numEntidade + "</idEntidade>\r\n" +
 						"  </prestador>\r\n" +
-						"  <listaRps>\r\n" +
-						"    <rps>\r\n" +
+						"  <listaRps>\r\n";
+				sXml += "    <rps>\r\n" +
 						"      <nrRps>" + Int32.Parse(rps.Rps.IdentificacaoRps.Numero) + "</nrRps>\r\n" +
 						"      <nrEmissorRps>1</nrEmissorRps>\r\n" +
 						"      <dtEmissaoRps>" + rps.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") + "</dtEmissaoRps>\r\n" +
@@ -769,11 +775,11 @@ namespace plugins
 					+ "        <vlAliquotaIrrf>" + vlAliqIrrf.ToString("#0.00").Replace(",", ".") + "</vlAliquotaIrrf>\r\n"
 					+ "        <vlAliquotaPis>" + vlAliqPis.ToString("#0.00").Replace(",", ".") + "</vlAliquotaPis>\r\n"
 					+ "      </retencoes>\r\n"
-					+ "    </rps>\r\n"
-					+ "  </listaRps>\r\n"
-					+ "</lote>\r\n"
-					+ "</es:enviarLoteRpsEnvio>\r\n";
+					+ "    </rps>\r\n";
 			}
+			sXml += "  </listaRps>\r\n"
+				+ "</lote>\r\n"
+				+ "</es:enviarLoteRpsEnvio>\r\n";
 
 			return sXml;
 		}
