@@ -367,11 +367,11 @@ namespace plugins
 			}
 			else
 			{
-				XmlNodeList listaErrosElemList = xmldoc.GetElementsByTagName("listaNfse", "*");
-				if (listaErrosElemList != null && listaErrosElemList.Count > 0 && listaErrosElemList[0].HasChildNodes)
+				XmlNodeList listaNfse = xmldoc.GetElementsByTagName("listaNfse", "*");
+				if (listaNfse != null && listaNfse.Count > 0 && listaNfse[0].HasChildNodes)
 				{
-					for (int i = 0; i < listaErrosElemList[0].ChildNodes.Count; i++)
-						sRetorno += ConverteNfse(listaErrosElemList[0], i);
+					for (int i = 0; i < listaNfse[0].ChildNodes.Count; i++)
+						sRetorno += ConverteNfse(listaNfse[0], i);
 					return "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + sRetorno + "</ListaNfse></ConsultarLoteRpsResposta>";
 				}
 				else
@@ -405,9 +405,9 @@ namespace plugins
 			}
 			else
 			{
-				XmlNodeList listaErrosElemList = xmldoc.GetElementsByTagName("esConsultarSituacaoLoteRpsResposta", "*");
-				if (listaErrosElemList != null && listaErrosElemList.Count > 0 && listaErrosElemList[0].HasChildNodes)
-				{ return listaErrosElemList[0].ChildNodes[1].InnerText; }
+				XmlNodeList listaResposta = xmldoc.GetElementsByTagName("esConsultarSituacaoLoteRpsResposta", "*");
+				if (listaResposta != null && listaResposta.Count > 0 && listaResposta[0].HasChildNodes)
+				{ return listaResposta[0].ChildNodes[1].InnerText; }
 				else
 					return "erro";
 			}
@@ -477,9 +477,9 @@ namespace plugins
 			}
 			else
 			{
-				XmlNodeList listaErros = xmldoc.GetElementsByTagName("listaNfse", "*");
-				if (listaErros != null && listaErros.Count > 0 && listaErros[0].HasChildNodes)
-				{ return "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse>" + ConverteNfse(listaErros[0]) + "</ListaNfse></ConsultarNfseFaixaResposta>"; }
+				XmlNodeList listaNfse = xmldoc.GetElementsByTagName("listaNfse", "*");
+				if (listaNfse != null && listaNfse.Count > 0 && listaNfse[0].HasChildNodes)
+				{ return "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse>" + ConverteNfse(listaNfse[0]) + "</ListaNfse></ConsultarNfseFaixaResposta>"; }
 				else
 					return "erro";
 			}
@@ -508,8 +508,8 @@ namespace plugins
 			}
 			else
 			{
-				XmlNodeList listaErros = xmldoc.GetElementsByTagName("sucesso", "*");
-				if (listaErros != null && listaErros.Count > 0 && listaErros[0].HasChildNodes)
+				XmlNodeList listaSucesso = xmldoc.GetElementsByTagName("sucesso", "*");
+				if (listaSucesso != null && listaSucesso.Count > 0 && listaSucesso[0].HasChildNodes)
 				{
 					String sData = "";
 					XmlNodeList listaData = xmldoc.GetElementsByTagName("dtCancelamento", "*");
@@ -694,40 +694,36 @@ namespace plugins
 
 				sXml += "      <listaServicos>\r\n";
 
-				string iss = "";
-				string iss2 = "";
-				string iss3 = "";
-				string[] iss4;
-				decimal valorServicos = 0;
+				string itemServico = "";
+				string subItemServico = "";
+				string[] partesItemServico;
 
 
-				string Servico_Anterior = Funcoes.FunGenericas.BuscaComplementosConfigurador(orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, "obterListaServiçoAbrasf".ToLower().Trim());
+				string obterListaServicoAbrasf = Funcoes.FunGenericas.BuscaComplementosConfigurador(orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, "obterListaServiçoAbrasf".ToLower().Trim());
 				for (int j = 0; j < orig.ComplementoServicos.Length; j++)
 				{
 					if (orig.ComplementoServicos[j].IdentificacaoRps.Numero == orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero && orig.ComplementoServicos[j].IdentificacaoRps.Serie == orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie)
 					{
-						iss = orig.ComplementoServicos[j].Servico.ItemListaServico;
-						if (Servico_Anterior.Equals("sim"))
+						itemServico = orig.ComplementoServicos[j].Servico.ItemListaServico;
+						if (obterListaServicoAbrasf.Equals("sim"))
 						{
-							iss = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico;
+							itemServico = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico;
 						}
-						if (!iss.Contains("."))
+						if (!itemServico.Contains("."))
 						{
-							iss2 = iss.Substring(0, 2) + "." + iss.Substring(2, 2);
-							iss = iss2;
+							itemServico = itemServico.Substring(0, 2) + "." + itemServico.Substring(2, 2);
 						}
-						iss3 = "";
-						iss4 = iss.Split('.');
-						if (iss4.Length == 2)
+						subItemServico = "";
+						partesItemServico = itemServico.Split('.');
+						if (partesItemServico.Length == 2)
 						{
-							iss = iss4[0];
-							iss3 = iss4[1];
+							itemServico = partesItemServico[0];
+							subItemServico = partesItemServico[1];
 						}
 
-						valorServicos = orig.ComplementoServicos[j].Servico.Valores.ValorServicos;
 						sXml += "        <servico>\r\n"
-							+ "          <nrServicoItem>" + iss + "</nrServicoItem>\r\n"
-							+ "          <nrServicoSubItem>" + iss3 + "</nrServicoSubItem>\r\n"
+							+ "          <nrServicoItem>" + itemServico + "</nrServicoItem>\r\n"
+							+ "          <nrServicoSubItem>" + subItemServico + "</nrServicoSubItem>\r\n"
 							+ "          <vlServico>" + orig.ComplementoServicos[j].Servico.Valores.ValorServicos.ToString().Replace(",", ".") + "</vlServico>\r\n"
 							+ "          <vlAliquota>" + orig.ComplementoServicos[j].Servico.Valores.Aliquota.ToString().Replace(",", ".") + "</vlAliquota>\r\n"
 							+ "          <vlBaseCalculo>" + orig.ComplementoServicos[j].Servico.Valores.ValorServicos.ToString().Replace(",", ".") + "</vlBaseCalculo>\r\n"
