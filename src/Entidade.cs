@@ -24,14 +24,14 @@ namespace plugins
             string lsLinha;
             while ((lsLinha = arq.ReadLine()) != null)
             {
-                string[] liTemp = lsLinha.Split(';');
-                if (liTemp.Length < 2)
+                string[] lsCampos = lsLinha.Split(';');
+                if (lsCampos.Length < 2)
                     continue;
 
                 Entidade oEnt = new Entidade();
-                oEnt.CodigoIbge = liTemp[0].Trim();
-                oEnt.EntidadeCod = liTemp[1].Trim().ToUpper();
-                oEnt.Municipio = liTemp.Length > 2 ? liTemp[2].Trim().ToUpper() : "";
+                oEnt.CodigoIbge = lsCampos[0].Trim();
+                oEnt.EntidadeCod = lsCampos[1].Trim().ToUpper();
+                oEnt.Municipio = lsCampos.Length > 2 ? lsCampos[2].Trim().ToUpper() : "";
                 arEntidades.Add(oEnt);
             }
             arq.Close();
